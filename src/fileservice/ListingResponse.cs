@@ -867,7 +867,7 @@ namespace FileSystemService
                 displayItem(htcmvpath.Replace('\\', '/').ToString(), "/img/foldervideo.png", "Mes vidéos (HTC)");
             }
 
-            DirectoryInfo di = new DirectoryInfo("\\");
+            DirectoryInfo di = new DirectoryInfo(Path.DirectorySeparatorChar.ToString());
 
             base.SendData("</table>"
                 + "<br/><h3>" + HtmlPage.HtmlEncode(Languages.getText("mediafolders")) + " :</h3>"

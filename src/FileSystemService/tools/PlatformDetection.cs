@@ -23,6 +23,7 @@ namespace FileSystemService
                                     bool fUpdate);
 
 
+        [StructLayout(LayoutKind.Sequential)]
         public class SYSTEM_POWER_STATUS_EX2
         {
             public byte ACLineStatus;
@@ -75,5 +76,35 @@ namespace FileSystemService
         public static extern bool GetDiskFreeSpaceEx(string lpDirectoryName, ref long lpFreeBytesAvailableToCaller,
                                                      ref long lpTotalNumberOfBytes, ref long lpTotalNumberOfFreeBytes);
 
+    }
+
+    internal class PlatformDetection
+    {
+        const uint SPI_GETPLATFORMTYPE = 257;
+        const uint SPI_GETOEMINFO = 258;
+
+        [DllImport("coredll.dll",
+            SetLastError = true)]
+        static extern bool SystemParametersInfo(uint uiAction, uint uiParam, StringBuilder pvParam, uint fWinIni);
+
+        static string getSystemParameter(uint uiAction)
+        {
+            StringBuilder sbValue = new StringBuilder(128);
+            if (SystemParametersInfo(uiAction, (uint)sbValue.Capacity, sbValue, 0))
+            {
+                return sbValue.ToString();
+            }
+            return "";
+        }
+
+        public static string getOemInfo()
+        {
+            return getSystemParameter(SPI_GETOEMINFO);
+        }
+
+        public static string getPlatform()
+        {
+            return getSystemParameter(SPI_GETPLATFORMTYPE);
+        }
     }
 }
