@@ -155,7 +155,7 @@ namespace FileSystemService
         return sendResponse(oResponse);
       }
 
-      sLogicalPath = sLogicalPath.Replace('/', '\\');
+      sLogicalPath = sLogicalPath.Replace('/', Path.DirectorySeparatorChar);
 
       if(sLogicalPath.IndexOf("..") != -1)
       {
@@ -225,9 +225,9 @@ namespace FileSystemService
         }
       }
 
-      if(File.Exists(sLogicalPath))
+      if(File.Exists(sLogicalPath.TrimEnd(Path.DirectorySeparatorChar)))
       {
-        FileInfo oFileInfo = new FileInfo(sLogicalPath.TrimEnd(new char[]{'\\'}));
+        FileInfo oFileInfo = new FileInfo(sLogicalPath.TrimEnd(new char[]{Path.DirectorySeparatorChar}));
 
         string sFullName = oFileInfo.FullName;
         sFullName = new Uri(sFullName).AbsolutePath;

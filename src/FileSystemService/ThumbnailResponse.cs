@@ -46,7 +46,7 @@ namespace FileSystemService
 
             try
             {
-                fi = new FileInfo(sFilePath.TrimEnd('\\'));
+                fi = new FileInfo(sFilePath.TrimEnd(Path.DirectorySeparatorChar));
 
                 if (!fi.Exists)
                 {

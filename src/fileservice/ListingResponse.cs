@@ -197,7 +197,7 @@ namespace FileSystemService
 
         private string getFolderIcon(String path)
         {
-            path = path.TrimEnd('\\');
+            path = path.TrimEnd(Path.DirectorySeparatorChar);
             String imgFile = "/img/folderclosed.png";
 
             if (path == "")
@@ -222,7 +222,7 @@ namespace FileSystemService
             }
             else
             {
-                if (path.LastIndexOf('\\') == 0)
+                if (path.LastIndexOf(Path.DirectorySeparatorChar) == 0)
                 {
                     // rootpath
                     DirectoryInfo di = new DirectoryInfo(path);
@@ -376,7 +376,7 @@ namespace FileSystemService
                 {
                     foreach (String fileName in asFiles)
                     {
-                        if (fileName.ToLower().EndsWith("\\folder.jpg"))
+                        if (fileName.ToLower().EndsWith(Path.DirectorySeparatorChar + "folder.jpg"))
                         {
                             showFolderThumbnail = true;
                             break;
