@@ -18,9 +18,10 @@ namespace WifiRemoteAccess.Tests
             sUrl = "http://127.0.0.1:" + HttpServer.Start();
         }
 
-        public static HttpResponseMessage Send(HttpMethod method, string sPath, string sCookie, HttpContent content = null)
+        public static HttpResponseMessage Send(HttpMethod method, string sPath, string sCookie, HttpContent content = null, System.DateTimeOffset? ifModifiedSince = null)
         {
             HttpRequestMessage oRequest = new HttpRequestMessage(method, sUrl + sPath);
+            oRequest.Headers.IfModifiedSince = ifModifiedSince;
             if (sCookie != null)
             {
                 oRequest.Headers.Add("Cookie", sCookie);

@@ -1,0 +1,141 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Util;
+using Xunit;
+
+namespace WifiRemoteAccess.Tests
+{
+    // Each test on a fresh temporary folder, reached as /fs/My Device/<that folder>/ after signing in
+    public class FileTests : System.IDisposable
+    {
+        string sFolder = Directory.CreateTempSubdirectory().FullName + "/";
+        string sCookie = TestServer.SignIn();
+
+        public void Dispose()
+        {
+            Directory.Delete(sFolder, true);
+        }
+
+        string url(string sPath)
+        {
+            return "/fs/My Device" + sFolder + sPath;
+        }
+
+        [Fact]
+        public void ClassicListShowsFoldersThenFilesInNaturalOrder()
+        {
+            Directory.CreateDirectory(sFolder + "a10");
+            Directory.CreateDirectory(sFolder + "a2");
+            File.WriteAllBytes(sFolder + "b10.txt", new byte[2000]);
+            File.WriteAllText(sFolder + "b2.txt", "x");
+
+            string sPage = TestServer.GetText(url(""), sCookie);
+            int[] aiPositions = { sPage.IndexOf(">a2<"), sPage.IndexOf(">a10<"), sPage.IndexOf(">b2.txt<"), sPage.IndexOf(">b10.txt<") };
+            Assert.DoesNotContain(-1, aiPositions);
+            Assert.Equal(aiPositions.OrderBy(i => i), aiPositions);
+            Assert.Contains(">2 " + Languages.getText("kb") + "<", sPage);
+            Assert.Contains(Languages.getText("folderisempty"), TestServer.GetText(url("a2/"), sCookie));
+        }
+
+        [Fact]
+        public void PictureViewIsChosenByContentAndMusicViewByParameter()
+        {
+            File.WriteAllText(sFolder + "1.jpg", "x");
+            File.WriteAllText(sFolder + "2.png", "x");
+            File.WriteAllText(sFolder + "song.mp3", "x");
+
+            string sPage = TestServer.GetText(url(""), sCookie);
+            Assert.Contains("src=\"1.jpg?w=128\"", sPage);
+            Assert.DoesNotContain("javascript:play(", sPage);
+
+            sPage = TestServer.GetText(url("?view=music"), sCookie);
+            Assert.Contains("song.mp3?SID=", sPage);
+            Assert.Contains("<audio", sPage);
+            Assert.DoesNotContain("?w=128", sPage);
+        }
+
+        [Fact]
+        public void XmlListingNamesFoldersAndFilesWithTheirSize()
+        {
+            Directory.CreateDirectory(sFolder + "sub");
+            File.WriteAllText(sFolder + "f.txt", "hello");
+
+            string sXml = TestServer.GetText("/xml/My Device" + sFolder, sCookie);
+            Assert.Contains("<listing><folder>sub</folder><file size=\"5\">f.txt</file></listing>", sXml);
+        }
+
+        [Fact]
+        public void FileOpensDownloadsAndAnswers304WhenNotModified()
+        {
+            File.WriteAllText(sFolder + "f.txt", "hello");
+
+            HttpResponseMessage oResponse = TestServer.Get(url("f.txt"), sCookie);
+            Assert.Equal("text/plain", oResponse.Content.Headers.ContentType.MediaType);
+            Assert.Equal("hello", TestServer.Text(oResponse));
+
+            HttpResponseMessage oDownload = TestServer.Get(url("f.txt?mode=download"), sCookie);
+            Assert.Equal("attachment", oDownload.Content.Headers.ContentDisposition.DispositionType);
+            Assert.Equal("application/octet-stream", oDownload.Content.Headers.ContentType.MediaType);
+
+            HttpResponseMessage oNotModified = TestServer.Send(HttpMethod.Get, url("f.txt"), sCookie, null, oResponse.Content.Headers.LastModified);
+            Assert.Equal(HttpStatusCode.NotModified, oNotModified.StatusCode);
+            Assert.Equal("", TestServer.Text(oNotModified));
+        }
+
+        [Fact]
+        public void CreateFolder()
+        {
+            TestServer.Post(url("?action=createfolder"), sCookie, "foldername=new+folder");
+            Assert.True(Directory.Exists(sFolder + "new folder"));
+        }
+
+        [Fact]
+        public void DeleteAsksFirstThenDeletes()
+        {
+            File.WriteAllText(sFolder + "f.txt", "hello");
+
+            Assert.Contains("item=f.txt&confirm=true", TestServer.GetText(url("?mode=delete&action=delete&item=f.txt"), sCookie));
+            Assert.True(File.Exists(sFolder + "f.txt"));
+
+            HttpResponseMessage oResponse = TestServer.Get(url("?mode=delete&action=delete&item=f.txt&confirm=true"), sCookie);
+            Assert.Equal(HttpStatusCode.Found, oResponse.StatusCode);
+            Assert.False(File.Exists(sFolder + "f.txt"));
+        }
+
+        [Fact]
+        public void RenameShowsItsFormThenRenames()
+        {
+            File.WriteAllText(sFolder + "f.txt", "hello");
+
+            Assert.Contains("name=\"itemname\"", TestServer.GetText(url("?mode=rename&action=rename&item=f.txt"), sCookie));
+
+            HttpResponseMessage oResponse = TestServer.Post(url("?action=rename&item=f.txt&confirm=true"), sCookie, "itemname=g%C3%A9.txt");
+            Assert.Equal(HttpStatusCode.Found, oResponse.StatusCode);
+            Assert.Equal("hello", File.ReadAllText(sFolder + "gé.txt"));
+            Assert.False(File.Exists(sFolder + "f.txt"));
+        }
+
+        [Fact]
+        public void ErrorPaths()
+        {
+            Directory.CreateDirectory(sFolder + "sub");
+            File.WriteAllText(sFolder + "f.txt", "hello");
+
+            HttpResponseMessage oResponse = TestServer.Get(url("sub"), sCookie);
+            Assert.Equal(HttpStatusCode.MovedPermanently, oResponse.StatusCode);
+            Assert.EndsWith("/sub/", oResponse.Headers.Location.OriginalString);
+
+            Assert.Equal(HttpStatusCode.NotFound, TestServer.Get(url("missing/"), sCookie).StatusCode);
+
+            oResponse = TestServer.Get(url("x..y/"), sCookie);
+            Assert.Equal(HttpStatusCode.InternalServerError, oResponse.StatusCode);
+            Assert.Contains("x..y", TestServer.Text(oResponse));
+
+            oResponse = TestServer.Post(url("f.txt/?action=createfolder"), sCookie, "foldername=x");
+            Assert.Equal(HttpStatusCode.InternalServerError, oResponse.StatusCode);
+            Assert.Contains("Exception: Could not find a part of the path", TestServer.Text(oResponse));
+        }
+    }
+}
