@@ -82,7 +82,9 @@ namespace httpserv
             Buffer.BlockCopy(abBuffer, iStart, abBuffer, 0, iEnd - iStart);
             iEnd -= iStart;
             iStart = 0;
-            int n = stream.Read(abBuffer, iEnd, Math.Min(abBuffer.Length - iEnd, iRemaining));
+            int iCount = Math.Min(abBuffer.Length - iEnd, iRemaining);
+            // A read of no byte would wait for the connection's next bytes
+            int n = iCount == 0 ? 0 : stream.Read(abBuffer, iEnd, iCount);
             if (n <= 0)
             {
                 return false;
