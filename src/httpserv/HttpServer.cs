@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -84,9 +83,9 @@ namespace httpserv
                         oResponse.Send();
                     }
                 }
-                catch (IOException)
+                catch (Exception)
                 {
-                    // The browser closed the connection
+                    // A request that is not HTTP, or a browser that closed the connection
                 }
             }
         }
