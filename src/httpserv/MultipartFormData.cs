@@ -7,7 +7,6 @@ namespace httpserv
     // Reads a multipart/form-data body and writes each file part into a folder as it arrives
     public class MultipartFormData
     {
-        HttpRequest request;
         string sFolder;
 
         Stream stream;
@@ -18,7 +17,6 @@ namespace httpserv
 
         public MultipartFormData(HttpRequest request, string sFolder)
         {
-            this.request = request;
             this.sFolder = sFolder;
         }
 
