@@ -25,10 +25,11 @@ namespace Util
             return AppPath.getAppPath() + "/res/settings.txt";
         }
 
-        public static void loadSettings()
+        // The key=value lines of a file, as the settings and the strings are written
+        public static Dictionary<string, string> readValues(string sPath)
         {
             Dictionary<string, string> values = new Dictionary<string, string>();
-            foreach (string sLine in File.ReadAllLines(getSettingsPath()))
+            foreach (string sLine in File.ReadAllLines(sPath))
             {
                 int iEqual = sLine.IndexOf('=');
                 if (iEqual != -1)
@@ -36,6 +37,12 @@ namespace Util
                     values[sLine.Substring(0, iEqual).Trim()] = sLine.Substring(iEqual + 1).Trim();
                 }
             }
+            return values;
+        }
+
+        public static void loadSettings()
+        {
+            Dictionary<string, string> values = readValues(getSettingsPath());
 
             address = values["address"];
             port = int.Parse(values["port"]);
