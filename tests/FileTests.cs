@@ -97,6 +97,7 @@ namespace WifiRemoteAccess.Tests
             File.WriteAllText(sFolder + "f.txt", "hello");
 
             Assert.Contains("item=f.txt&confirm=true", TestServer.GetText(url("?mode=delete&action=delete&item=f.txt"), sCookie));
+            Assert.Contains("<pre>" + sFolder + "Tom &amp; Jerry.txt</pre>", TestServer.GetText(url("?mode=delete&action=delete&item=Tom+%26+Jerry.txt"), sCookie));
             Assert.True(File.Exists(sFolder + "f.txt"));
 
             HttpResponseMessage oResponse = TestServer.Get(url("?mode=delete&action=delete&item=f.txt&confirm=true"), sCookie);
@@ -115,6 +116,12 @@ namespace WifiRemoteAccess.Tests
             Assert.Equal(HttpStatusCode.Found, oResponse.StatusCode);
             Assert.Equal("hello", File.ReadAllText(sFolder + "gé.txt"));
             Assert.False(File.Exists(sFolder + "f.txt"));
+
+            Assert.Contains("<pre>" + sFolder + "Tom &amp; Jerry.txt</pre>", TestServer.GetText(url("?mode=rename&action=rename&item=Tom+%26+Jerry.txt"), sCookie));
+
+            Directory.CreateDirectory(sFolder + "sub");
+            Assert.Equal(HttpStatusCode.Found, TestServer.Post(url("?action=rename&item=sub&confirm=true"), sCookie, "itemname=sub2").StatusCode);
+            Assert.True(Directory.Exists(sFolder + "sub2"));
         }
 
         [Fact]

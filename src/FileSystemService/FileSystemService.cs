@@ -205,7 +205,9 @@ namespace FileSystemService
             {
               string sOldname = sLogicalPath + Request.AllParams["item"];
               string sNewname = sLogicalPath + Request.AllParams["itemname"];
-              if(sOldname != sNewname)
+              if(sOldname != sNewname && Directory.Exists(sOldname))
+                Directory.Move(sOldname, sNewname);
+              else if(sOldname != sNewname)
                 File.Move(sOldname, sNewname);
             }
           }

@@ -473,7 +473,7 @@ namespace FileSystemService
                         }
 
                         base.SendData("<div class=\"msgconfirm\"><h2>" + Languages.getText(isDir == true ? "deleteconfirmationfolder" : "deleteconfirmationfile") + "</h2>");
-                        base.SendData("<pre>" + sPhysicalPath + item + "</pre>");
+                        base.SendData("<pre>" + HtmlPage.HtmlEncode(sPhysicalPath + item) + "</pre>");
                         base.SendData("<a href=\"?mode=delete&action=delete&item=" + HtmlPage.UriDataEncode(item) + "&confirm=true\">" + Languages.getText("yes") + "</a> | <a href=\"?mode=delete\">"
                             + Languages.getText("no") + "</a>" +
                             "</div>");
@@ -487,7 +487,7 @@ namespace FileSystemService
                         }
 
                         base.SendData("<div class=\"msgconfirm\"><h2>" + Languages.getText(isDir == true ? "renameconfirmationfolder" : "renameconfirmationfile") + "</h2>");
-                        base.SendData("<pre>" + sPhysicalPath + item + "</pre>");
+                        base.SendData("<pre>" + HtmlPage.HtmlEncode(sPhysicalPath + item) + "</pre>");
                         base.SendData("<form name=\"frmRename\" action=\"?action=rename&item=" + HtmlPage.UriDataEncode(item) + "&confirm=true\" method=\"post\">");
                         base.SendData(Languages.getText("newname") + " : <input class=\"textinput\" type=\"text\" value=\""
                             + HtmlPage.HtmlEncode(item) + "\" name=\"itemname\" width=\"280px;\"/>");
