@@ -48,6 +48,7 @@ namespace WifiRemoteAccess.Tests
 
             string sPage = TestServer.GetText(url(""), sCookie);
             Assert.Contains("src=\"1.jpg?w=128\"", sPage);
+            Assert.Equal(HttpStatusCode.InternalServerError, TestServer.Get(url("1.jpg?w=128"), sCookie).StatusCode);
             Assert.DoesNotContain("javascript:play(", sPage);
 
             sPage = TestServer.GetText(url("?view=music"), sCookie);

@@ -155,8 +155,9 @@ namespace FileSystemService
                         }
                         thumbStream.Close();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        error = e.ToString();
                     }
                     finally
                     {
@@ -166,7 +167,8 @@ namespace FileSystemService
                     }
                 } // lock
 
-                return true;
+                if (error == null)
+                    return true;
             }
             catch (Exception e)
             {
