@@ -32,6 +32,10 @@ namespace WifiRemoteAccess.Tests
             Assert.Equal("/fs/My Device/", oRight.Headers.Location.OriginalString);
             string sCookie = oRight.Headers.GetValues("Set-Cookie").First().Split(';')[0];
             Assert.Contains(Languages.getText("commonfolders"), TestServer.GetText("/fs/", sCookie));
+
+            Assert.Equal("/fs/", TestServer.Post("/authent/", null, "password=" + Settings.password + "&returnurl=http%3A%2F%2Felsewhere.example%2F").Headers.Location.OriginalString);
+            HttpResponseMessage oTwoLines = TestServer.Post("/authent/", null, "password=" + Settings.password + "&returnurl=%2Ffs%2F%0D%0AX-Second%3A%20line");
+            Assert.False(oTwoLines.Headers.Contains("X-Second"));
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace httpserv.Responses
             }
             if (newLocation != null)
             {
-                oHeaders.Append("Location: " + newLocation + "\r\n");
+                oHeaders.Append("Location: " + newLocation.Replace("\r", "").Replace("\n", "") + "\r\n");
             }
             oHeaders.Append(extraHeaders + "Connection: close\r\n\r\n");
 

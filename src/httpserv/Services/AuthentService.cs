@@ -19,7 +19,8 @@ namespace httpserv.Services
 
                     ErrorResponse oResponse = new ErrorResponse(Request, Response.ResponseType.Found);
                     oResponse.newLocation = Request.AllParams["returnurl"];
-                    if (oResponse.newLocation == null || oResponse.newLocation == "")
+                    // Only a path of this server: "//host" or "/\\host" would leave it
+                    if (oResponse.newLocation == null || !oResponse.newLocation.StartsWith("/") || oResponse.newLocation.StartsWith("//") || oResponse.newLocation.StartsWith("/\\"))
                     {
                         oResponse.newLocation = "/fs/";
                     }
