@@ -74,16 +74,17 @@ namespace httpserv
 
             if (ContentType != null && ContentType.StartsWith("application/x-www-form-urlencoded") && ContentLength > 0)
             {
-                byte[] abBody = new byte[ContentLength];
-                int iRead = 0;
-                while (iRead < ContentLength)
+                // The body grows with what arrives, not with the length that the client declares
+                MemoryStream oBody = new MemoryStream();
+                byte[] abBuffer = new byte[4096];
+                while (oBody.Length < ContentLength)
                 {
-                    int n = networkStream.Read(abBody, iRead, ContentLength - iRead);
+                    int n = networkStream.Read(abBuffer, 0, (int)Math.Min(abBuffer.Length, ContentLength - oBody.Length));
                     if (n <= 0)
                         throw new IOException("Connection closed in the request body");
-                    iRead += n;
+                    oBody.Write(abBuffer, 0, n);
                 }
-                readParams(Encoding.UTF8.GetString(abBody), null);
+                readParams(Encoding.UTF8.GetString(oBody.ToArray()), null);
             }
 
             string sid = null;
