@@ -45,9 +45,11 @@ namespace WifiRemoteAccess.Tests
             File.WriteAllText(sFolder + "1.jpg", "x");
             File.WriteAllText(sFolder + "2.png", "x");
             File.WriteAllText(sFolder + "song.mp3", "x");
+            Directory.CreateDirectory(sFolder + "Mike's Pictures 2009");
 
             string sPage = TestServer.GetText(url(""), sCookie);
             Assert.Contains("src=\"1.jpg?w=128\"", sPage);
+            Assert.Contains("href=\"Mike%27s%20Pictures%202009/\"", sPage);
             Assert.Equal(HttpStatusCode.InternalServerError, TestServer.Get(url("1.jpg?w=128"), sCookie).StatusCode);
             Assert.DoesNotContain("javascript:play(", sPage);
 

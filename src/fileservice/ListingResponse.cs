@@ -800,7 +800,7 @@ namespace FileSystemService
                 }
                 fullFolderName = HtmlPage.HtmlEncode(fullFolderName);
 
-                base.SendData("\n" + @"<a " + (fullFolderName != null ? "title=\"" + fullFolderName + "\" alt=\"" + fullFolderName + "\" " : "") + @"class=""folder"" href=""" + HtmlPage.UriEncode(fullFolderName == null ? baseFolderName : fullFolderName) + @"/"">");
+                base.SendData("\n" + @"<a " + (fullFolderName != null ? "title=\"" + fullFolderName + "\" alt=\"" + fullFolderName + "\" " : "") + @"class=""folder"" href=""" + HtmlPage.UriEncode(filePath.Remove(0, sPhysicalPath.Length)) + @"/"">");
 
                 htmlImage(getFolderIcon(filePath), 32, 32);
                 base.SendData(baseFolderName + "</a>");
