@@ -205,10 +205,13 @@ namespace FileSystemService
             {
               string sOldname = sLogicalPath + Request.AllParams["item"];
               string sNewname = sLogicalPath + Request.AllParams["itemname"];
-              if(sOldname != sNewname && Directory.Exists(sOldname))
-                Directory.Move(sOldname, sNewname);
-              else if(sOldname != sNewname)
-                File.Move(sOldname, sNewname);
+              if(sOldname != sNewname)
+              {
+                if(Directory.Exists(sOldname))
+                  Directory.Move(sOldname, sNewname);
+                else
+                  File.Move(sOldname, sNewname);
+              }
             }
           }
 
