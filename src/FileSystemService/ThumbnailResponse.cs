@@ -41,7 +41,7 @@ namespace FileSystemService
             Stream thumbStream = null;
 
             
-            bool big = false;
+            bool smallImage = false;
             FileInfo fi;
 
             try
@@ -74,8 +74,8 @@ namespace FileSystemService
                         imgGlob.GetImageInfo(out ii);
 
                         if(ii.Width < w && ii.Height < h)
-                            big = true;
-                        if (!big)
+                            smallImage = true;
+                        if (!smallImage)
                         {
                             int nOriginalWidth = (int)ii.Width, nOriginalHeight = (int)ii.Height;
 
@@ -139,7 +139,7 @@ namespace FileSystemService
 
                         long datalength = thumbStream.Length;
 
-                        if(!big)
+                        if(!smallImage)
                             this.sMime = FileTypes.GetMimeType("jpg");
                         else
                             this.sMime = FileTypes.GetMimeType(fi.Extension);
