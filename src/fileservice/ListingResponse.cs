@@ -951,8 +951,8 @@ namespace FileSystemService
                     {
                         String mDrive = drives.FullName;
                         PlatformAPI.GetDiskFreeSpaceEx(mDrive, ref FreeBytesAvailable, ref TotalNumberOfBytes, ref TotalNumberOfFreeBytes);
-                        float ftotal = (long)(TotalNumberOfBytes / 1048576);
-                        float ffree = (long)((TotalNumberOfBytes - TotalNumberOfFreeBytes) / 1048576);
+                        float ftotal = TotalNumberOfBytes / 1048576;
+                        float ffree = (TotalNumberOfBytes - TotalNumberOfFreeBytes) / 1048576;
                         int ipct = (int)((ffree / ftotal) * 100f);
 
                         base.SendData("\n" + @"<tr><td style=""width:350px;""><a href=""My Device" + HtmlPage.UriEncode(drives.FullName.Replace('\\', '/')) + @"/"">");
@@ -960,7 +960,7 @@ namespace FileSystemService
                         base.SendData(HtmlPage.HtmlEncode(drives.Name) + "</a>" + "</td>");
                         base.SendData("\n" + @"<td>");
                         showProgressBar(ipct, 1);
-                        base.SendData((long)(TotalNumberOfFreeBytes / 1048576) + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + (long)(TotalNumberOfBytes / 1048576) + " " + Languages.getText("mb") + " " + "</td></tr>");
+                        base.SendData(TotalNumberOfFreeBytes / 1048576 + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + TotalNumberOfBytes / 1048576 + " " + Languages.getText("mb") + " " + "</td></tr>");
                     }
                 }
                 catch (Exception) { }
@@ -1010,8 +1010,8 @@ namespace FileSystemService
             try
             {
                 PlatformAPI.GetDiskFreeSpaceEx("\\", ref FreeBytesAvailable, ref TotalNumberOfBytes, ref TotalNumberOfFreeBytes);
-                float ftotalp = (long)(TotalNumberOfBytes / 1048576);
-                float ffreep = (long)((TotalNumberOfBytes - TotalNumberOfFreeBytes) / 1048576);
+                float ftotalp = TotalNumberOfBytes / 1048576;
+                float ffreep = (TotalNumberOfBytes - TotalNumberOfFreeBytes) / 1048576;
                 int ipctp = (int)((ffreep / ftotalp) * 100f);
 
                 base.SendData("\n" + @"<tr><td style=""width:200px;""><a href=""My Device/"">");
@@ -1019,7 +1019,7 @@ namespace FileSystemService
                 base.SendData(myDevice + "</a>" + "</td>");
                 base.SendData("\n" + @"<td>");
                 showProgressBar(ipctp, 1);
-                base.SendData("<br/>" + (long)(TotalNumberOfFreeBytes / 1048576) + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + (long)(TotalNumberOfBytes / 1048576) + " " + Languages.getText("mb") + " " + "</td></tr>");
+                base.SendData("<br/>" + TotalNumberOfFreeBytes / 1048576 + " " + Languages.getText("mbremaining") + " " + Languages.getText("of") + " " + TotalNumberOfBytes / 1048576 + " " + Languages.getText("mb") + " " + "</td></tr>");
                 base.SendData("<tr><td colspan=\"2\"><a href=\"My%20Device/?view=ftp\">"); htmlImage("/img/ftp.png", 48, 48); base.SendData(Languages.getText("openftp") + "</a></td></tr></table>");
             }
             catch (Exception) { }
